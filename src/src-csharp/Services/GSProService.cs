@@ -180,6 +180,7 @@ namespace GarraRex.Orchestrator.Services
                 }
 
                 State = string.IsNullOrEmpty(course) ? "menu" : "playing";
+                if (RoundActive) LastShotTime = DateTime.UtcNow;
             }
             catch (Exception ex)
             {

@@ -232,7 +232,7 @@ namespace GarraRex.Orchestrator.Services
         /// Best-effort: load the Uneekor launcher + GSPro paths from this bay's
         /// config.json. Falls back to the well-known install paths when the
         /// config doesn't carry an explicit override (matches MainWindow logic).
-        private static (string uneekorExe, string gsproExe) LoadConfiguredPaths()
+        internal static (string uneekorExe, string gsproExe) LoadConfiguredPaths()
         {
             try
             {
@@ -269,7 +269,7 @@ namespace GarraRex.Orchestrator.Services
 
         /// <summary>Close all processes with the given name gracefully (CloseMainWindow),
         /// wait `graceMs`, then hard kill any stragglers. Used by the headless reset path.</summary>
-        private static async Task CloseProcessGraceful(string name, int graceMs = 3000)
+        internal static async Task CloseProcessGraceful(string name, int graceMs = 3000)
         {
             foreach (var p in Process.GetProcessesByName(name))
             {
@@ -291,7 +291,7 @@ namespace GarraRex.Orchestrator.Services
         /// <summary>Launch an exe via ShellExecute (so .lnk + signed Uneekor launcher both work),
         /// and wait until the expected process is in the process table. Returns false if
         /// the process never appears so the caller can downgrade the action result.</summary>
-        private static async Task<bool> LaunchAndWaitForProcess(string exePath, string processName, int waitSeconds)
+        internal static async Task<bool> LaunchAndWaitForProcess(string exePath, string processName, int waitSeconds)
         {
             if (string.IsNullOrEmpty(exePath) || !System.IO.File.Exists(exePath))
             {

@@ -15,7 +15,7 @@ using System.Windows.Threading;
 using GarraRex.Orchestrator.Services;
 using Serilog;
 
-namespace GarraRex.Orchestrator;
+namespace GarraRex.Orchestrator.Windows.Diagnostics;
 
 /// <summary>
 /// Player-facing "Report a problem!" overlay. A small icon sits in the corner

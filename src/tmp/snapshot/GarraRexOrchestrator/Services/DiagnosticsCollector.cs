@@ -127,10 +127,11 @@ public class DiagnosticsCollector
             Path.Combine(lad, "GolfSimulatorAutomation", "logs"),     // renamed dir — newer installs
             Path.Combine(cad, "GolfSimulatorAutomation", "logs"),     // machine-wide
             Path.Combine(cad, "GolfSimPro", "logs"),                  // older installs
+            Path.Combine(lad, "NorleVo", "logs"),                     // App.LogDir — this program's own log
         };
     }
 
-    private static List<string> ResolveUneekorPaths()
+    internal static List<string> ResolveUneekorPaths()
     {
         // UneekorEYE is installed in a variety of locations, so we walk a list of
         // known roots plus the directory of the configured launch monitor exe.

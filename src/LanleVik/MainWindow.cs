@@ -1,0 +1,569 @@
+using System;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Interop;
+using System.Windows.Media;
+using System.Windows.Threading;
+using GarraRex.Orchestrator.Services;
+using GarraRex.Orchestrator.Views;
+using Serilog;
+
+namespace GarraRex.Orchestrator
+{
+    /// <summary>
+    /// The kiosk supervisor. One instance, created by the Control Panel the first
+    /// time the kiosk starts and reused after. It boots and watches the sim stack
+    /// (launch monitor + game), drives the player's canvas and booking timer, runs
+    /// the resets that remote commands, ResetApi and troubleshoot tickets ask for,
+    /// and its own window is the attract (idle) screen.
+    /// </summary>
+    public class MainWindow : Window
+    {
+        /// <summary>"stopped", "license", "uneekor", "gspro" or "running".</summary>
+        public static string BootStage { get; private set; } = "stopped";
+
+        private static bool _resetApiStarted;   // ResetApi has no Stop: once per process
+
+        private readonly ControlPanelWindow _controlPanel;
+        private readonly DispatcherTimer _supervisorTimer = new() { Interval = TimeSpan.FromSeconds(5) };
+        private readonly (string Keys, Action Run)[] _hotkeys;
+        private ApiService? _api;
+        private GSProService? _gspro;
+        private UnifiedCanvasController? _canvas;
+        private BookingTimerOverlay? _bookingTimer;
+        private IdleBookingConfig _idleCfg = IdleBookingConfig.Defaults();
+        private CancellationTokenSource? _bootCts;
+        private HwndSource? _hotkeySource;
+        private bool _supervising;        // off after ForceQuitAll until the stack is started again
+        private bool _resetInProgress;
+        private bool _uneekorLocked = true;
+
+        // Attract screen
+        private bool _attractEnabled;
+        private int _attractIdleMinutes = 5;
+        private string _attractMode = "logo", _attractText = "", _attractVideo = "", _brandIdleText = "";
+        private readonly Image _attractLogo = new() { MaxHeight = 320, MaxWidth = 900, Margin = new Thickness(0, 0, 0, 30) };
+        private readonly TextBlock _attractTextBlock = new()
+        {
+            FontSize = 48,
+            FontWeight = FontWeights.Bold,
+            Foreground = Brushes.White,
+            TextAlignment = TextAlignment.Center,
+            TextWrapping = TextWrapping.Wrap,
+            MaxWidth = 1400,
+        };
+        private readonly MediaElement _attractVideoElement = new()
+        {
+            LoadedBehavior = MediaState.Manual,
+            UnloadedBehavior = MediaState.Stop,
+            Stretch = Stretch.Uniform,
+        };
+
+        [DllImport("user32.dll")] private static extern bool RegisterHotKey(IntPtr hwnd, int id, uint modifiers, uint vk);
+        [DllImport("user32.dll")] private static extern bool UnregisterHotKey(IntPtr hwnd, int id);
+        [DllImport("user32.dll")] private static extern bool ShowWindow(IntPtr hwnd, int cmd);
+        private const int WM_HOTKEY = 0x0312, HotkeyBaseId = 0x4C56;
+        private const uint MOD_ALT = 0x1, MOD_CONTROL = 0x2, MOD_SHIFT = 0x4, MOD_NOREPEAT = 0x4000;
+        private const int SW_SHOWMINNOACTIVE = 7, SW_RESTORE = 9;
+
+        public MainWindow(ControlPanelWindow controlPanel)
+        {
+            _controlPanel = controlPanel;
+            Title = "LanleVik Kiosk";
+            WindowStyle = WindowStyle.None;
+            ResizeMode = ResizeMode.NoResize;
+            ShowInTaskbar = false;
+            Topmost = true;
+            Background = Brushes.Black;
+
+            _attractVideoElement.MediaEnded += (_, _) =>
+            {
+                _attractVideoElement.Position = TimeSpan.Zero;
+                _attractVideoElement.Play();
+            };
+            var centre = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+            centre.Children.Add(_attractLogo);
+            centre.Children.Add(_attractTextBlock);
+            var root = new Grid();
+            root.Children.Add(_attractVideoElement);
+            root.Children.Add(centre);
+            Content = root;
+            _attractLogo.Source = UnifiedCanvasWindow.LoadLogo(ControlPanelWindow.GetBrandLogoPathStatic());
+
+            // Any input on the attract screen hides it.
+            PreviewKeyDown += (_, _) => HideAttract();
+            PreviewMouseDown += (_, _) => HideAttract();
+            PreviewTouchDown += (_, _) => HideAttract();
+
+            _supervisorTimer.Tick += (_, _) => SupervisorTick();
+            _hotkeys = new (string, Action)[]
+            {
+                ("Ctrl+Shift+B", DismissBookingOverlay_Public),
+                ("Ctrl+Shift+I", MinimizeAll),
+                ("Ctrl+Shift+L", () => _canvas?.RestoreWindows()),
+                (Config.AdminOverrideKeys, () => { StopKioskMode(); _controlPanel.ShowFromTray(); }),
+            };
+        }
+
+        private static string LaunchMonitorProcess =>
+            StackProfile.Current.LaunchMonitor.Process is { Length: > 0 } p ? p : Config.UneekorLauncherProcess;
+        private static string GameProcess =>
+            StackProfile.Current.Game.Process is { Length: > 0 } p ? p : "GSPro";
+
+        // ── Start / stop ──────────────────────────────────────────────────
+
+        /// <summary>Starts the kiosk behind the licence check and returns the check's
+        /// result. When it refuses, nothing else starts.</summary>
+        public async Task<(bool License, bool OfflineGrace, TimeSpan Remaining)> StartKioskMode()
+        {
+            BootStage = "license";
+            _api = new ApiService(this);
+            var license = await _api.ValidateLicenseWithGrace(Config.ApiBaseUrl, Config.LicenseKey);
+            if (!license.License)
+            {
+                Log.Warning("Kiosk not started: the licence check refused.");
+                _api = null;
+                BootStage = "stopped";
+                return license;
+            }
+
+            _canvas = new UnifiedCanvasController();
+            _canvas.UpdateConfig(_idleCfg);
+            _canvas.EnterBoot("Starting up…");
+
+            _gspro = new GSProService(this) { GSProInstallPath = ResolveGSProInstallPath() };
+            ApplyLocalGSProPolicy(_gspro);
+            _gspro.Start();
+            _api.SetGSProService(_gspro);
+            _api.SetUneekorService(new UneekorService());
+            await _api.ApplyBootConfig();
+            _api.Start();
+            if (!_resetApiStarted)
+            {
+                _resetApiStarted = true;
+                try { new ResetApi(this).Start(); }
+                catch (Exception ex) { Log.Warning(ex, "ResetApi failed to start"); }
+            }
+            _bookingTimer = new BookingTimerOverlay();
+            _bookingTimer.ApplyConfig(_idleCfg.BookingTimerEnabled, _idleCfg.BookingTimerWarnMinutes);
+            RegisterHotkeys();
+            _supervisorTimer.Start();
+
+            _bootCts = new CancellationTokenSource();
+            _ = RunBootSequence(Config.BootSequenceDelay, _bootCts.Token);
+            Log.Information("Kiosk started ({Mode}).", license.OfflineGrace ? "offline grace" : "licence valid");
+            return license;
+        }
+
+        /// <summary>Stops supervising and hides the kiosk; the sim apps keep running and
+        /// the Control Panel resumes its headless heartbeat.</summary>
+        public void StopKioskMode()
+        {
+            _bootCts?.Cancel();
+            _supervising = false;
+            _supervisorTimer.Stop();
+            _api?.Stop();
+            _api = null;
+            _gspro?.Stop();
+            _gspro = null;
+            _canvas?.Dispose();
+            _canvas = null;
+            _bookingTimer?.Dispose();
+            _bookingTimer = null;
+            UnregisterHotkeys();
+            HideAttract();
+            BootStage = "stopped";
+            Log.Information("Kiosk stopped; sim apps left running.");
+            _ = _controlPanel.StartHeadless();
+        }
+
+        private string ResolveGSProInstallPath()
+        {
+            var settings = _controlPanel.Settings;
+            if (settings.TryGetProperty("Paths", out var paths) && paths.ValueKind == JsonValueKind.Object
+                && paths.TryGetProperty("GSProPath", out var gp) && gp.ValueKind == JsonValueKind.String
+                && !string.IsNullOrWhiteSpace(gp.GetString()))
+                return gp.GetString()!;
+            // Three folders above ...\Core\GSP\GSPro.exe
+            var exe = TroubleshootRunner.LoadConfiguredPaths().gsproExe;
+            return Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(exe))) ?? "";
+        }
+
+        private void ApplyLocalGSProPolicy(GSProService gspro)
+        {
+            var settings = _controlPanel.Settings;
+            if (!settings.TryGetProperty("GSPro", out var g) || g.ValueKind != JsonValueKind.Object) return;
+            bool Flag(string name) => g.TryGetProperty(name, out var f) && f.ValueKind == JsonValueKind.True;
+            var blocked = g.TryGetProperty("BlockedCourses", out var bc) && bc.ValueKind == JsonValueKind.Array
+                ? bc.EnumerateArray().Where(c => c.ValueKind == JsonValueKind.String).Select(c => c.GetString() ?? "").ToList()
+                : new System.Collections.Generic.List<string>();
+            gspro.ApplyLocalPolicy(Flag("LockSettings"), Flag("BlockAllDownloads"), blocked);
+        }
+
+        // ── Boot sequence and stack control ───────────────────────────────
+
+        private async Task RunBootSequence(int initialDelayMs, CancellationToken ct)
+        {
+            _supervising = true;
+            try
+            {
+                _canvas?.UpdateBootStatus("Preparing the bay…");
+                await Task.Delay(initialDelayMs, ct);
+                BootStage = "uneekor";
+                await StartLaunchMonitor(ct);
+                BootStage = "gspro";
+                await StartGame(ct);
+                BootStage = "running";
+                _canvas?.EnterIdle();
+                Log.Information("Boot sequence complete.");
+            }
+            catch (OperationCanceledException) { Log.Information("Boot sequence cancelled."); }
+        }
+
+        /// <summary>Launches the launch monitor unless it runs, clicks its start button,
+        /// then waits for it to settle.</summary>
+        private async Task StartLaunchMonitor(CancellationToken ct = default)
+        {
+            var lm = StackProfile.Current.LaunchMonitor;
+            _canvas?.UpdateBootStatus($"Starting {lm.Name}…");
+            var exe = lm.Exe is { Length: > 0 } e ? e : TroubleshootRunner.LoadConfiguredPaths().uneekorExe;
+            if (await EnsureRunning(LaunchMonitorProcess, exe))
+                await UiAutoClicker.AutoClickStartNow(LaunchMonitorProcess,
+                    lm.StartButtons.Count > 0 ? lm.StartButtons.ToArray() : UiAutoClicker.StartButtonCandidates);
+            await Task.Delay(Config.UneekorStabilizationDelay, ct);
+        }
+
+        /// <summary>Restores locked settings, launches the game unless it runs, then waits for it to settle.</summary>
+        private async Task StartGame(CancellationToken ct = default)
+        {
+            var game = StackProfile.Current.Game;
+            _canvas?.UpdateBootStatus($"Starting {game.Name}…");
+            _gspro?.RestoreLockedSettings();
+            await EnsureRunning(GameProcess, game.Exe is { Length: > 0 } e ? e : TroubleshootRunner.LoadConfiguredPaths().gsproExe);
+            await Task.Delay(Config.GSProStabilizationDelay, ct);
+        }
+
+        private static async Task<bool> EnsureRunning(string process, string exe)
+        {
+            if (Process.GetProcessesByName(process).Length > 0) return true;
+            if (await TroubleshootRunner.LaunchAndWaitForProcess(exe, process, Config.GlobalBootTimeoutSeconds)) return true;
+            Log.Warning("Gave up starting {Process} ({Exe}) after {Seconds}s", process, exe, Config.GlobalBootTimeoutSeconds);
+            return false;
+        }
+
+        private async Task RestartLaunchMonitor()
+        {
+            await TroubleshootRunner.CloseProcessGraceful(LaunchMonitorProcess);
+            await Task.Delay(1500);
+            await StartLaunchMonitor();
+        }
+
+        private async Task RestartGame()
+        {
+            await TroubleshootRunner.CloseProcessGraceful(GameProcess);
+            if (StackProfile.Current.Bridge?.Process is { Length: > 0 } bridge)
+                await TroubleshootRunner.CloseProcessGraceful(bridge);
+            await Task.Delay(1500);
+            await StartGame();
+        }
+
+        /// <summary>Runs a reset behind the boot screen, one at a time, then returns the
+        /// canvas to the session or to idle.</summary>
+        private async Task RunReset(string status, Func<Task> reset)
+        {
+            if (_resetInProgress)
+            {
+                Log.Information("Reset '{Status}' skipped: another reset is under way.", status);
+                return;
+            }
+            _resetInProgress = true;
+            var wasInSession = _canvas?.State == UnifiedCanvasController.CanvasState.InSession;
+            _canvas?.EnterBoot(status);
+            try { await reset(); }
+            catch (Exception ex) { Log.Warning(ex, "Reset '{Status}' failed", status); }
+            finally
+            {
+                _resetInProgress = false;
+                _supervising = true;
+                if (wasInSession) _canvas?.EnterInSession(); else _canvas?.EnterIdle();
+            }
+        }
+
+        public Task PerformSoftReset() => RunReset($"Restarting {StackProfile.Current.Game.Name}…", RestartGame);
+
+        public Task PerformResetUneekor() => RunReset($"Restarting {StackProfile.Current.LaunchMonitor.Name}…", RestartLaunchMonitor);
+
+        public Task PerformResetFull() => RunReset("Restarting the bay…", async () =>
+        {
+            await RestartLaunchMonitor();
+            await RestartGame();
+        });
+
+        /// <summary>Boots whatever of the stack isn't running.</summary>
+        public async Task PowerOnBay()
+        {
+            _bootCts?.Cancel();
+            _bootCts = new CancellationTokenSource();
+            _canvas?.EnterBoot("Powering on the bay…");
+            await RunBootSequence(0, _bootCts.Token);
+        }
+
+        public Task ForceQuitAll()
+        {
+            _supervising = false;
+            _bootCts?.Cancel();
+            Log.Warning("Force quit: supervision paused, killing the sim stack.");
+            return Task.Run(ApiService.KillSimProcesses);
+        }
+
+        public Task PerformPCRestart() => CloseStackAndShutdown("/r /t 0");
+
+        public Task PerformShutdown() => CloseStackAndShutdown("/s /t 0");
+
+        private async Task CloseStackAndShutdown(string args)
+        {
+            _supervising = false;
+            _bootCts?.Cancel();
+            Log.Warning("Closing the sim stack, then shutdown {Args}", args);
+            await TroubleshootRunner.CloseProcessGraceful(GameProcess);
+            await TroubleshootRunner.CloseProcessGraceful(LaunchMonitorProcess);
+            RunShutdown(args);
+        }
+
+        /// <summary>Flushes the log and runs Windows' shutdown with the given arguments.</summary>
+        internal static void RunShutdown(string args)
+        {
+            Log.CloseAndFlush();
+            try { Process.Start(new ProcessStartInfo("shutdown", args) { CreateNoWindow = true, UseShellExecute = false }); }
+            catch { /* the log is already closed — nothing left to report to */ }
+        }
+
+        // ── Supervisor tick: launch-monitor lock, attract screen ───────────
+
+        private void SupervisorTick()
+        {
+            if (BootStage != "running" || !_supervising) return;
+            if (_uneekorLocked && !_resetInProgress) ShowLaunchMonitorWindows(SW_SHOWMINNOACTIVE);
+            UpdateAttract();
+        }
+
+        private static void ShowLaunchMonitorWindows(int command)
+        {
+            foreach (var p in Process.GetProcessesByName(LaunchMonitorProcess))
+            {
+                try { if (p.MainWindowHandle != IntPtr.Zero) ShowWindow(p.MainWindowHandle, command); }
+                catch { /* process exited meanwhile */ }
+            }
+        }
+
+        /// <summary>Locked (the default): the launch monitor's windows are kept minimised,
+        /// out of the player's reach. Unlocking restores them once.</summary>
+        public void ToggleUneekorLock()
+        {
+            _uneekorLocked = !_uneekorLocked;
+            Log.Information("Launch-monitor lock {State}.", _uneekorLocked ? "on" : "off");
+            if (!_uneekorLocked) ShowLaunchMonitorWindows(SW_RESTORE);
+        }
+
+        private void UpdateAttract()
+        {
+            bool canvasUp = _canvas != null && _canvas.State != UnifiedCanvasController.CanvasState.None
+                && _canvas.State != UnifiedCanvasController.CanvasState.InSession;
+            bool want = _attractEnabled && !canvasUp && _gspro is { RoundActive: false } g && g.IdleMinutes >= _attractIdleMinutes;
+            if (want && !IsVisible) ShowAttract();
+            else if (!want && IsVisible) HideAttract();
+        }
+
+        private void ShowAttract()
+        {
+            WindowState = WindowState.Normal;
+            RenderAttract();
+            Show();
+            MonitorManager.PositionWindowOnMonitor(new WindowInteropHelper(this).Handle, Config.TargetMonitorIndex);
+            WindowState = WindowState.Maximized;
+            Activate();
+        }
+
+        private void HideAttract()
+        {
+            if (!IsVisible) return;
+            _attractVideoElement.Stop();
+            _attractVideoElement.Source = null;   // release the file: the heartbeat may replace it
+            Hide();
+        }
+
+        private void RenderAttract()
+        {
+            var text = string.IsNullOrWhiteSpace(_attractText) ? _brandIdleText : _attractText;
+            bool showVideo = _attractMode == "video" && File.Exists(_attractVideo);
+            bool showText = _attractMode == "text" && !string.IsNullOrWhiteSpace(text);
+            _attractTextBlock.Text = text;
+            _attractTextBlock.Visibility = showText ? Visibility.Visible : Visibility.Collapsed;
+            _attractLogo.Visibility = showVideo || showText ? Visibility.Collapsed : Visibility.Visible;
+            _attractVideoElement.Visibility = showVideo ? Visibility.Visible : Visibility.Collapsed;
+            if (showVideo)
+            {
+                _attractVideoElement.Source = new Uri(_attractVideo);
+                _attractVideoElement.Play();
+            }
+            else _attractVideoElement.Source = null;
+        }
+
+        public void ApplyAttractConfig(bool enabled, int idleMinutes, string mode, string text, string videoPath)
+        {
+            _attractEnabled = enabled;
+            _attractIdleMinutes = idleMinutes;
+            _attractMode = mode ?? "logo";
+            _attractText = text ?? "";
+            _attractVideo = videoPath ?? "";
+            if (!enabled) HideAttract();
+            else if (IsVisible) RenderAttract();
+        }
+
+        public void ApplyBrandingConfig(string idleText)
+        {
+            _canvas?.RefreshBrandLogo();
+            _attractLogo.Source = UnifiedCanvasWindow.LoadLogo(ControlPanelWindow.GetBrandLogoPathStatic());
+            _brandIdleText = idleText ?? "";
+            if (IsVisible) RenderAttract();
+        }
+
+        protected override void OnClosing(CancelEventArgs e)
+        {
+            // Reused for every kiosk start: hide instead of closing.
+            e.Cancel = true;
+            HideAttract();
+            base.OnClosing(e);
+        }
+
+        // ── Canvas, booking timer and the operator's shortcuts ─────────────
+
+        public void ApplyIdleBookingConfig(IdleBookingConfig cfg)
+        {
+            _idleCfg = cfg;
+            _canvas?.UpdateConfig(cfg);
+            _bookingTimer?.ApplyConfig(cfg.BookingTimerEnabled, cfg.BookingTimerWarnMinutes);
+        }
+
+        /// <summary>True while the canvas is up and the owner doesn't allow sim resets during idle.</summary>
+        public bool IsCanvasSuppressingResets() =>
+            _canvas != null
+            && _canvas.State != UnifiedCanvasController.CanvasState.None
+            && _canvas.State != UnifiedCanvasController.CanvasState.InSession
+            && !_idleCfg.AllowSimResetDuringIdle;
+
+        public void DismissBookingOverlay_Public() => _canvas?.ForceDismiss();
+
+        public void MinimizeAll()
+        {
+            _canvas?.MinimizeWindows();
+            HideAttract();
+        }
+
+        public void OpenStatusWindow_Public() => _controlPanel.ShowFromTray();
+
+        /// <summary>A topmost banner that closes itself after about 10 seconds.</summary>
+        public void ShowOverlayMessage(string msg)
+        {
+            var banner = new Window
+            {
+                WindowStyle = WindowStyle.None,
+                ResizeMode = ResizeMode.NoResize,
+                AllowsTransparency = true,
+                Background = Brushes.Transparent,
+                ShowInTaskbar = false,
+                Topmost = true,
+                SizeToContent = SizeToContent.WidthAndHeight,
+                Top = 40,
+                Content = new Border
+                {
+                    Background = new SolidColorBrush(Color.FromArgb(0xE6, 0x10, 0x16, 0x27)),
+                    BorderBrush = new SolidColorBrush(Color.FromRgb(0x5B, 0xC5, 0x00)),
+                    BorderThickness = new Thickness(2),
+                    CornerRadius = new CornerRadius(14),
+                    Padding = new Thickness(32, 18, 32, 18),
+                    Child = new TextBlock
+                    {
+                        Text = msg,
+                        FontSize = 28,
+                        FontWeight = FontWeights.SemiBold,
+                        Foreground = Brushes.White,
+                        TextWrapping = TextWrapping.Wrap,
+                        MaxWidth = 1000,
+                    },
+                },
+            };
+            banner.Loaded += (_, _) => banner.Left = (SystemParameters.PrimaryScreenWidth - banner.ActualWidth) / 2;
+            banner.Show();
+            var closeTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(10) };
+            closeTimer.Tick += (_, _) =>
+            {
+                closeTimer.Stop();
+                banner.Close();
+            };
+            closeTimer.Start();
+            Log.Information("Overlay message shown: {Msg}", msg);
+        }
+
+        // ── Global hotkeys ─────────────────────────────────────────────────
+
+        private void RegisterHotkeys()
+        {
+            var hwnd = new WindowInteropHelper(this).EnsureHandle();
+            _hotkeySource ??= HwndSource.FromHwnd(hwnd);
+            _hotkeySource.RemoveHook(HotkeyHook);
+            _hotkeySource.AddHook(HotkeyHook);
+            for (int i = 0; i < _hotkeys.Length; i++)
+            {
+                var (modifiers, key) = ParseKeys(_hotkeys[i].Keys);
+                if (!RegisterHotKey(hwnd, HotkeyBaseId + i, modifiers, key))
+                    Log.Warning("Hotkey {Keys} could not be registered (in use elsewhere?)", _hotkeys[i].Keys);
+            }
+        }
+
+        private void UnregisterHotkeys()
+        {
+            var hwnd = new WindowInteropHelper(this).Handle;
+            _hotkeySource?.RemoveHook(HotkeyHook);
+            for (int i = 0; i < _hotkeys.Length; i++) UnregisterHotKey(hwnd, HotkeyBaseId + i);
+        }
+
+        private IntPtr HotkeyHook(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
+        {
+            int i = wParam.ToInt32() - HotkeyBaseId;
+            if (msg == WM_HOTKEY && i >= 0 && i < _hotkeys.Length)
+            {
+                handled = true;
+                Log.Information("Hotkey {Keys}", _hotkeys[i].Keys);
+                _hotkeys[i].Run();
+            }
+            return IntPtr.Zero;
+        }
+
+        /// <summary>"Ctrl+Shift+U" → RegisterHotKey's modifiers and virtual key.</summary>
+        private static (uint Modifiers, uint Key) ParseKeys(string keys)
+        {
+            uint modifiers = MOD_NOREPEAT, key = 0;
+            foreach (var part in keys.Split('+').Select(p => p.Trim()))
+            {
+                switch (part.ToLowerInvariant())
+                {
+                    case "ctrl": modifiers |= MOD_CONTROL; break;
+                    case "shift": modifiers |= MOD_SHIFT; break;
+                    case "alt": modifiers |= MOD_ALT; break;
+                    default: key = (uint)KeyInterop.VirtualKeyFromKey(Enum.Parse<Key>(part, ignoreCase: true)); break;
+                }
+            }
+            return (modifiers, key);
+        }
+    }
+}
