@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
@@ -35,6 +36,7 @@ namespace GarraRex.Orchestrator
 
         private readonly ControlPanelWindow _controlPanel;
         private readonly DispatcherTimer _supervisorTimer = new() { Interval = TimeSpan.FromSeconds(5) };
+        private readonly DispatcherTimer _bookingPollTimer = new() { Interval = TimeSpan.FromSeconds(30) };
         private readonly (string Keys, Action Run)[] _hotkeys;
         private ApiService? _api;
         private GSProService? _gspro;
@@ -46,6 +48,12 @@ namespace GarraRex.Orchestrator
         private bool _supervising;        // off after ForceQuitAll until the stack is started again
         private bool _resetInProgress;
         private bool _uneekorLocked = true;
+
+        // Booking flow: the booking in hand and how far it got.
+        private string _bookingId = "";
+        private DateTime _bookingLatestEndUtc;   // the end the server gave last
+        private DateTime? _bookingTimerEndUtc;   // the end the booking timer shows
+        private bool _welcomeShown, _bookingStarted, _bookingEnded;
 
         // Attract screen
         private bool _attractEnabled;
@@ -105,6 +113,7 @@ namespace GarraRex.Orchestrator
             PreviewTouchDown += (_, _) => HideAttract();
 
             _supervisorTimer.Tick += (_, _) => SupervisorTick();
+            _bookingPollTimer.Tick += async (_, _) => await PollBookingAsync();
             _hotkeys = new (string, Action)[]
             {
                 ("Ctrl+Shift+B", DismissBookingOverlay_Public),
@@ -138,6 +147,7 @@ namespace GarraRex.Orchestrator
 
             _canvas = new UnifiedCanvasController();
             _canvas.UpdateConfig(_idleCfg);
+            _canvas.WelcomeStartClicked += (_, _) => OnWelcomeStartClicked();
             _canvas.EnterBoot("Starting up…");
 
             _gspro = new GSProService(this) { GSProInstallPath = ResolveGSProInstallPath() };
@@ -157,6 +167,8 @@ namespace GarraRex.Orchestrator
             _bookingTimer.ApplyConfig(_idleCfg.BookingTimerEnabled, _idleCfg.BookingTimerWarnMinutes);
             RegisterHotkeys();
             _supervisorTimer.Start();
+            _bookingId = "";
+            _bookingPollTimer.Start();
 
             _bootCts = new CancellationTokenSource();
             _ = RunBootSequence(Config.BootSequenceDelay, _bootCts.Token);
@@ -171,6 +183,7 @@ namespace GarraRex.Orchestrator
             _bootCts?.Cancel();
             _supervising = false;
             _supervisorTimer.Stop();
+            _bookingPollTimer.Stop();
             _api?.Stop();
             _api = null;
             _gspro?.Stop();
@@ -512,6 +525,91 @@ namespace GarraRex.Orchestrator
             };
             closeTimer.Start();
             Log.Information("Overlay message shown: {Msg}", msg);
+        }
+
+        // ── Booking flow: welcome, booking timer, grace and lock-down ──────
+
+        /// <summary>Polled every 30 s while the kiosk runs. Booking JSON:
+        /// {"id","player_name","start_time","end_time"}, ISO 8601 UTC.</summary>
+        private async Task PollBookingAsync()
+        {
+            if (_api == null) return;
+            var current = await _api.GetCurrentBooking();
+            if (_canvas == null) return;   // the kiosk stopped meanwhile
+            string Str(JsonElement b, string name) =>
+                b.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
+            if (current is not JsonElement booking
+                || !UpdateService.TryParseUtc(Str(booking, "start_time"), out var start)
+                || !UpdateService.TryParseUtc(Str(booking, "end_time"), out var end))
+            {
+                _bookingTimer?.Hide();
+                _bookingTimerEndUtc = null;
+                return;
+            }
+
+            var id = booking.TryGetProperty("id", out var idEl) ? idEl.ToString() : "";
+            if (id != _bookingId)
+            {
+                _bookingId = id;
+                _welcomeShown = _bookingStarted = _bookingEnded = false;
+                _bookingTimerEndUtc = null;
+            }
+            _bookingLatestEndUtc = end;
+            var now = DateTime.UtcNow;
+
+            if (now >= end)
+            {
+                if (_bookingEnded) return;
+                _bookingEnded = true;
+                if (_idleCfg.GraceMinutes > 0) _canvas.EnterGrace(end.AddMinutes(_idleCfg.GraceMinutes));
+                else if (_idleCfg.LockScreenAtEnd) _canvas.EnterLockdown();
+                return;
+            }
+
+            if (_bookingStarted && _bookingTimerEndUtc != end)
+            {
+                // A later end is an extension: the timer shows the badge.
+                _bookingTimerEndUtc = end;
+                _bookingTimer?.SetBookingEnd(end);
+                if (_bookingEnded)
+                {
+                    _bookingEnded = false;
+                    _canvas.EnterInSession();
+                }
+            }
+            else if (!_welcomeShown && now >= start.AddMinutes(-_idleCfg.PreWelcomeMinutes))
+            {
+                ShowWelcome(Str(booking, "player_name"), start, end);
+            }
+        }
+
+        private void ShowWelcome(string playerName, DateTime startUtc, DateTime endUtc)
+        {
+            var start = startUtc.ToLocalTime();
+            var end = endUtc.ToLocalTime();
+            int minutes = (int)(endUtc - startUtc).TotalMinutes;
+            var vars = new Dictionary<string, string>
+            {
+                ["{{bay-name}}"] = "Bay " + Config.SimId,
+                ["{{duration}}"] = minutes.ToString(),
+                ["{{start-time}}"] = start.ToString("t"),
+            };
+            if (!string.IsNullOrWhiteSpace(playerName)) vars["{{player-name}}"] = playerName;
+            var lines = BookingWelcomeConfig.Resolve(vars).Replace("\r\n", "\n").Replace("\r", "\n")
+                .Split('\n').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
+            string Tier(int i) => i < lines.Length ? lines[i] : "";
+            _canvas?.EnterPreWelcome(Tier(0), Tier(1), Tier(2), $"{start:t} – {end:t}  ({minutes} min)");
+            _welcomeShown = true;
+            Log.Information("Booking {Id}: welcome shown for {Player}", _bookingId, playerName);
+        }
+
+        private void OnWelcomeStartClicked()
+        {
+            _canvas?.EnterInSession();
+            _bookingStarted = true;
+            _bookingTimerEndUtc = _bookingLatestEndUtc;
+            _bookingTimer?.SetBookingEnd(_bookingLatestEndUtc);
+            Log.Information("Booking {Id}: player started, ends {End:o}", _bookingId, _bookingLatestEndUtc);
         }
 
         // ── Global hotkeys ─────────────────────────────────────────────────

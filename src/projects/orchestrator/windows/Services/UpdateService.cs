@@ -240,7 +240,7 @@ namespace GarraRex.Orchestrator.Services
             return "";
         }
 
-        private static bool TryParseUtc(string? s, out DateTime utc)
+        internal static bool TryParseUtc(string? s, out DateTime utc)
         {
             utc = default;
             if (string.IsNullOrWhiteSpace(s)) return false;
