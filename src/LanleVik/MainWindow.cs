@@ -55,6 +55,11 @@ namespace GarraRex.Orchestrator
         private DateTime? _bookingTimerEndUtc;   // the end the booking timer shows
         private bool _welcomeShown, _bookingStarted, _bookingEnded;
 
+        // Watchdog
+        private int _gsproRelaunches, _fullStackRestarts;
+        private DateTime? _gsproUnresponsiveSinceUtc;
+        private bool _watchdogGaveUp;
+
         // Attract screen
         private bool _attractEnabled;
         private int _attractIdleMinutes = 5;
@@ -169,6 +174,8 @@ namespace GarraRex.Orchestrator
             _supervisorTimer.Start();
             _bookingId = "";
             _bookingPollTimer.Start();
+            _gsproRelaunches = _fullStackRestarts = 0;
+            _watchdogGaveUp = false;
 
             _bootCts = new CancellationTokenSource();
             _ = RunBootSequence(Config.BootSequenceDelay, _bootCts.Token);
@@ -360,13 +367,73 @@ namespace GarraRex.Orchestrator
             catch { /* the log is already closed — nothing left to report to */ }
         }
 
-        // ── Supervisor tick: launch-monitor lock, attract screen ───────────
+        // ── Supervisor tick: launch-monitor lock, attract screen, watchdog ──
 
         private void SupervisorTick()
         {
             if (BootStage != "running" || !_supervising) return;
             if (_uneekorLocked && !_resetInProgress) ShowLaunchMonitorWindows(SW_SHOWMINNOACTIVE);
             UpdateAttract();
+            if (!_resetInProgress) _ = WatchdogAsync();
+        }
+
+        /// <summary>Restarts a game that is gone, frozen or over its memory ceiling (then the
+        /// whole stack, then gives up), and a launch monitor that is gone.</summary>
+        private async Task WatchdogAsync()
+        {
+            var reason = GameFailure();
+            if (reason != null)
+            {
+                _gsproUnresponsiveSinceUtc = null;
+                if (_watchdogGaveUp) return;
+                Log.Warning("Watchdog: {Game} {Reason}", GameProcess, reason);
+                _ = _api?.ReportCrash("GSPro", reason);
+                if (_gsproRelaunches < Config.MaxGSProRelaunches)
+                {
+                    _gsproRelaunches++;
+                    await PerformSoftReset();
+                }
+                else if (_fullStackRestarts < Config.MaxFullStackRestarts)
+                {
+                    _fullStackRestarts++;
+                    await PerformResetFull();
+                }
+                else
+                {
+                    _watchdogGaveUp = true;
+                    Log.Error("Watchdog: {Relaunches} game relaunches and {Restarts} full restarts used up; no more tries until the kiosk restarts.",
+                        _gsproRelaunches, _fullStackRestarts);
+                }
+                return;
+            }
+
+            if (Process.GetProcessesByName(LaunchMonitorProcess).Length == 0)
+            {
+                Log.Warning("Watchdog: {Process} is gone", LaunchMonitorProcess);
+                _ = _api?.ReportCrash(StackProfile.Current.LaunchMonitor.Name, "not running");
+                await PerformResetUneekor();
+            }
+        }
+
+        /// <summary>Why the game needs a restart, or null while it is healthy.</summary>
+        private string? GameFailure()
+        {
+            var game = Process.GetProcessesByName(GameProcess);
+            if (game.Length == 0) return "not running";
+            if (_gspro?.IsResponding == false)
+            {
+                _gsproUnresponsiveSinceUtc ??= DateTime.UtcNow;
+                if ((DateTime.UtcNow - _gsproUnresponsiveSinceUtc.Value).TotalSeconds >= Config.GSProFreezeTimeoutSeconds)
+                    return $"not responding for {Config.GSProFreezeTimeoutSeconds}s";
+            }
+            else _gsproUnresponsiveSinceUtc = null;
+            try
+            {
+                if (game[0].WorkingSet64 > Config.MemoryCriticalBytes)
+                    return $"working set {game[0].WorkingSet64 / (1024 * 1024)} MB over the ceiling";
+            }
+            catch { /* exited meanwhile — the next tick sees it gone */ }
+            return null;
         }
 
         private static void ShowLaunchMonitorWindows(int command)
