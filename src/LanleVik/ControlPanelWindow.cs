@@ -39,6 +39,10 @@ namespace GarraRex.Orchestrator
         private readonly List<ScheduleItem> _schedules = new();
         private readonly System.Windows.Forms.NotifyIcon _tray;
         private readonly DispatcherTimer _statusTimer = new() { Interval = TimeSpan.FromSeconds(2) };
+        private readonly DispatcherTimer _scheduleTimer = new() { Interval = TimeSpan.FromMinutes(1) };
+        private readonly HashSet<string> _firedSchedules = new();
+        private DateTime? _lastSmartResetUtc;
+        private bool _resetPending;
         private readonly TextBlock _status = new() { FontSize = 14, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 8) };
         private readonly TextBlock _details = new() { FontSize = 12, Foreground = new SolidColorBrush(Color.FromRgb(0x5C, 0x6B, 0x85)) };
         private readonly ListBox _scheduleList = new() { Height = 140, Margin = new Thickness(0, 0, 0, 8) };
@@ -82,6 +86,8 @@ namespace GarraRex.Orchestrator
 
             _statusTimer.Tick += (_, _) => RefreshStatus();
             _statusTimer.Start();
+            _scheduleTimer.Tick += async (_, _) => await RunSchedulesAsync();
+            _scheduleTimer.Start();
             RefreshStatus();
             _ = StartHeadless();
         }
@@ -301,6 +307,59 @@ namespace GarraRex.Orchestrator
             _schedules.RemoveAt(_scheduleList.SelectedIndex);
             SaveSettings();
             RefreshSchedules();
+        }
+
+        /// <summary>Checked every minute: an active item whose day matches fires once in its
+        /// minute. smart_reset ignores the time and fires on an idle bay that was played since
+        /// the last one. reset and smart_reset wait while the canvas suppresses resets.</summary>
+        private async Task RunSchedulesAsync()
+        {
+            var now = DateTime.Now;
+            var kiosk = KioskRunning ? _kiosk : null;
+            foreach (var s in _schedules.Where(s => s.IsActive && (s.DayOfWeek < 0 || s.DayOfWeek == (int)now.DayOfWeek)).ToList())
+            {
+                try
+                {
+                    if (s.Action == "smart_reset")
+                    {
+                        var gspro = kiosk?.GSPro;
+                        if (MainWindow.BootStage != "running" || gspro == null || kiosk!.IsCanvasSuppressingResets()
+                            || gspro.IdleMinutes < s.IdleThresholdMinutes || gspro.LastShotTime == null
+                            || gspro.LastShotTime <= _lastSmartResetUtc) continue;
+                        Log.Information("Local schedule: smart reset (idle {Idle} min >= {Threshold})", gspro.IdleMinutes, s.IdleThresholdMinutes);
+                        _lastSmartResetUtc = DateTime.UtcNow;
+                        await kiosk.PerformResetFull();
+                        continue;
+                    }
+                    if (s.Time != now.ToString("HH:mm") || !_firedSchedules.Add($"{now:yyyyMMdd-HHmm}|{s.DayOfWeek}|{s.Action}")) continue;
+
+                    Log.Information("Local schedule: {Action} at {Time}", s.Action, s.Time);
+                    switch (s.Action)
+                    {
+                        case "power_on":
+                            if (kiosk != null) await kiosk.PowerOnBay(); else await StartKiosk();
+                            break;
+                        case "reset":
+                            if (kiosk != null) _resetPending = true;
+                            else Log.Information("Local schedule: reset skipped, the kiosk isn't running");
+                            break;
+                        case "restart":
+                            if (kiosk != null) await kiosk.PerformPCRestart(); else ApiService.RebootPC();
+                            break;
+                        case "shutdown":
+                            if (kiosk != null) await kiosk.PerformShutdown(); else MainWindow.RunShutdown("/s /t 0");
+                            break;
+                    }
+                }
+                catch (Exception ex) { Log.Error(ex, "Local schedule {Action} failed", s.Action); }
+            }
+
+            if (kiosk == null) _resetPending = false;   // the kiosk stopped before the reset could run
+            else if (_resetPending && !kiosk.IsCanvasSuppressingResets())
+            {
+                _resetPending = false;
+                await kiosk.PerformSoftReset();
+            }
         }
 
         private void RefreshSchedules()

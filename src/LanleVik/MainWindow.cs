@@ -128,6 +128,9 @@ namespace GarraRex.Orchestrator
             };
         }
 
+        /// <summary>The running kiosk's GSPro monitor (idle minutes, last round) for the local smart reset.</summary>
+        internal GSProService? GSPro => _gspro;
+
         private static string LaunchMonitorProcess =>
             StackProfile.Current.LaunchMonitor.Process is { Length: > 0 } p ? p : Config.UneekorLauncherProcess;
         private static string GameProcess =>
