@@ -299,8 +299,8 @@ namespace GarraRex.Orchestrator
             await StartGame();
         }
 
-        /// <summary>Runs a reset behind the boot screen, one at a time, then returns the
-        /// canvas to the session or to idle.</summary>
+        /// <summary>Runs a reset, one at a time, behind the boot screen (from idle or a session,
+        /// returned to after); a welcome, grace or lock-down screen stays up instead.</summary>
         private async Task RunReset(string status, Func<Task> reset)
         {
             if (_resetInProgress)
@@ -309,15 +309,17 @@ namespace GarraRex.Orchestrator
                 return;
             }
             _resetInProgress = true;
-            var wasInSession = _canvas?.State == UnifiedCanvasController.CanvasState.InSession;
-            _canvas?.EnterBoot(status);
+            var prior = _canvas?.State;
+            bool behindBoot = prior is UnifiedCanvasController.CanvasState.Idle or UnifiedCanvasController.CanvasState.InSession;
+            if (behindBoot) _canvas!.EnterBoot(status);
             try { await reset(); }
             catch (Exception ex) { Log.Warning(ex, "Reset '{Status}' failed", status); }
             finally
             {
                 _resetInProgress = false;
                 _supervising = true;
-                if (wasInSession) _canvas?.EnterInSession(); else _canvas?.EnterIdle();
+                if (behindBoot && prior == UnifiedCanvasController.CanvasState.InSession) _canvas?.EnterInSession();
+                else if (behindBoot) _canvas?.EnterIdle();
             }
         }
 
@@ -599,11 +601,12 @@ namespace GarraRex.Orchestrator
 
         // ── Booking flow: welcome, booking timer, grace and lock-down ──────
 
-        /// <summary>Polled every 30 s while the kiosk runs. Booking JSON:
+        /// <summary>Polled every 30 s while the kiosk runs (not while it boots or resets, which
+        /// hand the canvas back to idle). Booking JSON:
         /// {"id","player_name","start_time","end_time"}, ISO 8601 UTC.</summary>
         private async Task PollBookingAsync()
         {
-            if (_api == null) return;
+            if (_api == null || BootStage != "running" || _resetInProgress) return;
             var current = await _api.GetCurrentBooking();
             if (_canvas == null) return;   // the kiosk stopped meanwhile
             string Str(JsonElement b, string name) =>
