@@ -106,7 +106,7 @@ app.MapPost("/api/troubleshoot/tickets/{id}/screenshot", async (string id, strin
 });
 
 app.MapGet("/api/troubleshoot/tickets/{id}/status", (string id) =>
-    tickets.ContainsKey(id) ? Results.Ok(new { status = "open", summary = "" }) : Results.NotFound());
+    tickets.ContainsKey(id) ? Results.Ok(new { status = "escalated", summary = "Sent to the venue's staff." }) : Results.NotFound());
 
 app.Run();
 
@@ -121,5 +121,5 @@ class Pairing(string code, string machineName, DateTime expiresUtc)
     public bool Delivered { get; set; }
 }
 
-// Nothing works a ticket here (the bay's fixes run behind the licence check), so each stays open.
+// Nothing works a ticket here (the bay's fixes run behind the licence check), so each goes to the venue's staff: escalated.
 record Ticket(string Key, string ProblemId, DateTime CreatedUtc);
