@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -39,7 +40,7 @@ namespace GarraRex.Orchestrator
         private readonly List<ScheduleItem> _schedules = new();
         private readonly System.Windows.Forms.NotifyIcon _tray;
         private readonly DispatcherTimer _statusTimer = new() { Interval = TimeSpan.FromSeconds(2) };
-        private readonly DispatcherTimer _scheduleTimer = new() { Interval = TimeSpan.FromMinutes(1) };
+        private readonly DispatcherTimer _scheduleTimer = new() { Interval = TimeSpan.FromSeconds(30) };
         private readonly HashSet<string> _firedSchedules = new();
         private DateTime? _lastSmartResetUtc;
         private bool _resetPending;
@@ -309,7 +310,7 @@ namespace GarraRex.Orchestrator
             RefreshSchedules();
         }
 
-        /// <summary>Checked every minute: an active item whose day matches fires once in its
+        /// <summary>Checked every 30 seconds: an active item whose day matches fires once in its
         /// minute. smart_reset ignores the time and fires on an idle bay that was played since
         /// the last one. reset and smart_reset wait while the canvas suppresses resets.</summary>
         private async Task RunSchedulesAsync()
@@ -331,7 +332,7 @@ namespace GarraRex.Orchestrator
                         await kiosk.PerformResetFull();
                         continue;
                     }
-                    if (s.Time != now.ToString("HH:mm") || !_firedSchedules.Add($"{now:yyyyMMdd-HHmm}|{s.DayOfWeek}|{s.Action}")) continue;
+                    if (s.Time != now.ToString("HH:mm", CultureInfo.InvariantCulture) || !_firedSchedules.Add($"{now:yyyyMMdd-HHmm}|{s.DayOfWeek}|{s.Action}")) continue;
 
                     Log.Information("Local schedule: {Action} at {Time}", s.Action, s.Time);
                     switch (s.Action)

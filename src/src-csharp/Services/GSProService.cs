@@ -170,6 +170,7 @@ namespace GarraRex.Orchestrator.Services
                     if (!string.IsNullOrEmpty(course))
                     {
                         RoundActive = true;
+                        LastShotTime = DateTime.UtcNow;
                         Log.Information("GSPro course detected: {Course}", course);
                     }
                     else
@@ -180,7 +181,6 @@ namespace GarraRex.Orchestrator.Services
                 }
 
                 State = string.IsNullOrEmpty(course) ? "menu" : "playing";
-                if (RoundActive) LastShotTime = DateTime.UtcNow;
             }
             catch (Exception ex)
             {
