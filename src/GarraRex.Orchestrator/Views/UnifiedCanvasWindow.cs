@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -26,6 +27,9 @@ namespace GarraRex.Orchestrator.Views
         private const string DefaultLogoUri = "pack://application:,,,/GarraRex.Orchestrator;component/GarraRex.Orchestrator/Views/default_logo.png";
         private static readonly Brush Green = new SolidColorBrush(Color.FromRgb(0x5B, 0xC5, 0x00));
         private static readonly Brush Muted = new SolidColorBrush(Color.FromArgb(0xCC, 0xFF, 0xFF, 0xFF));
+        private static readonly Brush Gradient = new LinearGradientBrush(
+            Color.FromRgb(0x00, 0x36, 0x6B), Color.FromRgb(0x0E, 0x5F, 0x2A),
+            new Point(0.5, 0), new Point(0.5, 1));
 
         private readonly Image _logo = new()
         {
@@ -47,9 +51,7 @@ namespace GarraRex.Orchestrator.Views
             ResizeMode = ResizeMode.NoResize;
             ShowInTaskbar = false;
             Topmost = true;
-            Background = new LinearGradientBrush(
-                Color.FromRgb(0x00, 0x36, 0x6B), Color.FromRgb(0x0E, 0x5F, 0x2A),
-                new Point(0.5, 0), new Point(0.5, 1));
+            Background = Gradient;
 
             var root = new DockPanel();
             DockPanel.SetDock(_logo, Dock.Top);
@@ -70,7 +72,10 @@ namespace GarraRex.Orchestrator.Views
         public void ApplyBrandLogo(string? path) => _logo.Source = LoadLogo(path);
 
         /// <summary>The image at path, else the embedded default logo (also for SVG, which WPF can't decode).</summary>
-        internal static ImageSource LoadLogo(string? path)
+        internal static ImageSource LoadLogo(string? path) => LoadImage(path) ?? new BitmapImage(new Uri(DefaultLogoUri));
+
+        /// <summary>The image at path, loaded without holding the file; null when there is none or WPF can't decode it.</summary>
+        private static ImageSource? LoadImage(string? path)
         {
             if (!string.IsNullOrEmpty(path) && File.Exists(path))
             {
@@ -86,9 +91,21 @@ namespace GarraRex.Orchestrator.Views
                     image.Freeze();
                     return image;
                 }
-                catch { /* undecodable (e.g. SVG) — fall back to the default */ }
+                catch { /* undecodable (e.g. SVG) — the caller falls back */ }
             }
-            return new BitmapImage(new Uri(DefaultLogoUri));
+            return null;
+        }
+
+        /// <summary>The owner's booking background that the heartbeat caches, filling the screen; null keeps the gradient.</summary>
+        private static Brush? BookingBackground()
+        {
+            try
+            {
+                var dir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GolfSimPro", "booking-bg");
+                var file = Directory.Exists(dir) ? Directory.GetFiles(dir, "booking-bg*").FirstOrDefault() : null;
+                return LoadImage(file) is { } image ? new ImageBrush(image) { Stretch = Stretch.UniformToFill } : null;
+            }
+            catch { return null; }   // the heartbeat is replacing it — keep the gradient
         }
 
         public void ShowBoot(string status) => ShowLines(
@@ -133,6 +150,8 @@ namespace GarraRex.Orchestrator.Views
             start.Click += (_, _) => WelcomeStartClicked?.Invoke(this, EventArgs.Empty);
             panel.Children.Add(start);
 
+            Background = BookingBackground() ?? Gradient;
+
             _content.Content = new Border
             {
                 Background = new SolidColorBrush(Color.FromArgb(0x66, 0x00, 0x00, 0x00)),
@@ -149,6 +168,7 @@ namespace GarraRex.Orchestrator.Views
             var panel = new StackPanel();
             foreach (var l in lines) panel.Children.Add(l);
             _content.Content = panel;
+            Background = Gradient;
         }
 
         private static TextBlock Line(string text, double size, Brush brush, FontWeight weight) => new()
