@@ -62,6 +62,7 @@ namespace GarraRex.Orchestrator
 
         // Attract screen
         private bool _attractEnabled;
+        private bool _attractHeldDown;   // after MinimizeAll, until the bay sees local input again
         private int _attractIdleMinutes = 5;
         private string _attractMode = "logo", _attractText = "", _attractVideo = "", _brandIdleText = "";
         private readonly Image _attractLogo = new() { MaxHeight = 320, MaxWidth = 900, Margin = new Thickness(0, 0, 0, 30) };
@@ -152,6 +153,7 @@ namespace GarraRex.Orchestrator
                 BootStage = "stopped";
                 return license;
             }
+            if (StoppedMeanwhile()) return license;
 
             _canvas = new UnifiedCanvasController();
             _canvas.UpdateConfig(_idleCfg);
@@ -164,6 +166,7 @@ namespace GarraRex.Orchestrator
             _api.SetGSProService(_gspro);
             _api.SetUneekorService(new UneekorService());
             await _api.ApplyBootConfig();
+            if (StoppedMeanwhile()) return license;
             _api.Start();
             if (!_resetApiStarted)
             {
@@ -176,6 +179,7 @@ namespace GarraRex.Orchestrator
             RegisterHotkeys();
             _supervisorTimer.Start();
             _bookingId = "";
+            _welcomeShown = false;
             _bookingPollTimer.Start();
             _gsproRelaunches = _fullStackRestarts = 0;
             _watchdogGaveUp = false;
@@ -184,6 +188,18 @@ namespace GarraRex.Orchestrator
             _ = RunBootSequence(Config.BootSequenceDelay, _bootCts.Token);
             Log.Information("Kiosk started ({Mode}).", license.OfflineGrace ? "offline grace" : "licence valid");
             return license;
+        }
+
+        /// <summary>Stop kiosk was pressed while this start awaited: undo what it made.</summary>
+        private bool StoppedMeanwhile()
+        {
+            if (BootStage != "stopped") return false;
+            _canvas?.Dispose();
+            _canvas = null;
+            _gspro?.Stop();
+            _gspro = null;
+            Log.Information("Kiosk start abandoned: stopped while starting.");
+            return true;
         }
 
         /// <summary>Stops supervising and hides the kiosk; the sim apps keep running and
@@ -336,6 +352,7 @@ namespace GarraRex.Orchestrator
         /// <summary>Boots whatever of the stack isn't running.</summary>
         public async Task PowerOnBay()
         {
+            if (Process.GetProcessesByName(LaunchMonitorProcess).Length > 0 && Process.GetProcessesByName(GameProcess).Length > 0) return;
             _bootCts?.Cancel();
             _bootCts = new CancellationTokenSource();
             _canvas?.EnterBoot("Powering on the bay…");
@@ -463,7 +480,8 @@ namespace GarraRex.Orchestrator
         {
             bool canvasUp = _canvas != null && _canvas.State != UnifiedCanvasController.CanvasState.None
                 && _canvas.State != UnifiedCanvasController.CanvasState.InSession;
-            bool want = _attractEnabled && !canvasUp && _gspro is { RoundActive: false } g && g.IdleMinutes >= _attractIdleMinutes;
+            if (_gspro != null && _gspro.IdleMinutes < _attractIdleMinutes) _attractHeldDown = false;
+            bool want = !_attractHeldDown && _attractEnabled && !canvasUp && _gspro is { RoundActive: false } g && g.IdleMinutes >= _attractIdleMinutes;
             if (want && !IsVisible) ShowAttract();
             else if (!want && IsVisible) HideAttract();
         }
@@ -551,6 +569,7 @@ namespace GarraRex.Orchestrator
         public void MinimizeAll()
         {
             _canvas?.MinimizeWindows();
+            _attractHeldDown = true;
             HideAttract();
         }
 
@@ -617,6 +636,15 @@ namespace GarraRex.Orchestrator
             {
                 _bookingTimer?.Hide();
                 _bookingTimerEndUtc = null;
+                if (!_welcomeShown || _bookingEnded) return;
+                if (DateTime.UtcNow >= _bookingLatestEndUtc) EndBooking(_bookingLatestEndUtc);
+                else if (_canvas.State == UnifiedCanvasController.CanvasState.PreWelcome)
+                {
+                    // Gone before its end while the welcome is up: cancelled.
+                    _canvas.EnterIdle();
+                    _bookingId = "";
+                    _welcomeShown = false;
+                }
                 return;
             }
 
@@ -632,10 +660,7 @@ namespace GarraRex.Orchestrator
 
             if (now >= end)
             {
-                if (_bookingEnded) return;
-                _bookingEnded = true;
-                if (_idleCfg.GraceMinutes > 0) _canvas.EnterGrace(end.AddMinutes(_idleCfg.GraceMinutes));
-                else if (_idleCfg.LockScreenAtEnd) _canvas.EnterLockdown();
+                if (!_bookingEnded) EndBooking(end);
                 return;
             }
 
@@ -654,6 +679,14 @@ namespace GarraRex.Orchestrator
             {
                 ShowWelcome(Str(booking, "player_name"), start, end);
             }
+        }
+
+        /// <summary>The booking's end: grace when the owner gives some, else lock-down when wanted.</summary>
+        private void EndBooking(DateTime end)
+        {
+            _bookingEnded = true;
+            if (_idleCfg.GraceMinutes > 0) _canvas?.EnterGrace(end.AddMinutes(_idleCfg.GraceMinutes));
+            else if (_idleCfg.LockScreenAtEnd) _canvas?.EnterLockdown();
         }
 
         private void ShowWelcome(string playerName, DateTime startUtc, DateTime endUtc)
