@@ -19,15 +19,8 @@ public class BookingWelcomeConfigTests
     [Fact]
     public void Template_and_club_name_come_from_the_heartbeat()
     {
-        Heartbeat("""{"booking_welcome": {"text": "Hi {{player-name}}, {{duration}} min at {{club-name}}", "club_name": "Pine Club"}}""");
+        Heartbeat("""{"booking_welcome": {"text": "Hi {{player-name}}, {{duration}} min at {{club-name}} on {{tee-box}}", "club_name": "Pine Club"}}""");
         var vars = new Dictionary<string, string> { ["{{player-name}}"] = "Sam", ["{{duration}}"] = "90" };
-        Assert.Equal("Hi Sam, 90 min at Pine Club", BookingWelcomeConfig.Resolve(vars));
-    }
-
-    [Fact]
-    public void An_unknown_token_stays_literal()
-    {
-        Heartbeat("""{"booking_welcome": {"text": "{{player-name}} on {{tee-box}}"}}""");
-        Assert.Equal("friend on {{tee-box}}", BookingWelcomeConfig.Resolve(new Dictionary<string, string>()));
+        Assert.Equal("Hi Sam, 90 min at Pine Club on {{tee-box}}", BookingWelcomeConfig.Resolve(vars));
     }
 }

@@ -9,10 +9,14 @@ public class IdleBookingConfigTests
     private static IdleBookingConfig Parse(string json) => IdleBookingConfig.FromJson(JsonDocument.Parse(json).RootElement);
 
     [Fact]
-    public void Flags_are_on_for_1_the_string_1_or_true_and_off_otherwise()
+    public void Numbers_and_words_are_read_and_flags_are_on_for_1_the_string_1_or_true_and_off_otherwise()
     {
-        var on = Parse("""{"booking_timer_enabled": 1, "lock_screen_at_end": "1", "allow_sim_reset_during_idle": "True"}""");
+        var on = Parse("""
+            {"booking_timer_enabled": 1, "lock_screen_at_end": "1", "allow_sim_reset_during_idle": "True",
+             "pre_welcome_minutes": 4, "grace_minutes": 3, "booking_timer_warn_minutes": 10, "idle_messages_interval_seconds": 45, "lockdown_mode": "hard"}
+            """);
         Assert.True(on.BookingTimerEnabled && on.LockScreenAtEnd && on.AllowSimResetDuringIdle);
+        Assert.Equal((4, 3, 10, 45, "hard"), (on.PreWelcomeMinutes, on.GraceMinutes, on.BookingTimerWarnMinutes, on.IdleMessagesIntervalSeconds, on.LockdownMode));
 
         var off = Parse("""{"booking_timer_enabled": 2, "lock_screen_at_end": "yes", "allow_sim_reset_during_idle": false}""");
         Assert.False(off.BookingTimerEnabled || off.LockScreenAtEnd || off.AllowSimResetDuringIdle);

@@ -26,6 +26,11 @@ public class StackProfileTests
 
         Heartbeat("""{"commands": []}""");
         Assert.Same(profile, StackProfile.Current);
+
+        Heartbeat("""{"stack_profile": {"game": {"name": "GSPro", "process": "GSPro"}}}""");
+        var lm = StackProfile.Current.LaunchMonitor;
+        Assert.Equal(("EYE XO", "EYEXO", @"C:\LM\eyexo.exe"), (lm.Name, lm.Process, lm.Exe));
+        Assert.Equal("GSPro", StackProfile.Current.Game.Process);
     }
 
     [Fact]

@@ -18,6 +18,7 @@ public class UpdateServiceTests
         var report = await portal.NextAsync();
         Assert.Equal("/api/updates/bay-status", report.Path);
         Assert.Equal("applied", JsonDocument.Parse(report.Body).RootElement.GetProperty("status").GetString());
+        await Task.Delay(1000);   // a download set going without awaiting would arrive by now
         Assert.False(portal.TryNext(out _));
     }
 }
