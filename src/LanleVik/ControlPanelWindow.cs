@@ -141,6 +141,7 @@ namespace GarraRex.Orchestrator
                 if (Str(s, "ApiBaseUrl") is { Length: > 0 } api) Config.ApiBaseUrl = api;
                 if (Str(s, "LicenseKey") is { } key) Config.LicenseKey = key;
                 if (Str(s, "SimId") is { Length: > 0 } simId) Config.SimId = simId;
+                if (Str(s, "ResetApiKey") is { } resetApiKey) Config.ResetApiKey = resetApiKey;
                 _kioskOnStartup.IsChecked = s.TryGetProperty("Startup", out var startup) && startup.ValueKind == JsonValueKind.Object
                     && startup.TryGetProperty("KioskOnStartup", out var k) && k.ValueKind == JsonValueKind.True;
                 if (s.TryGetProperty("Schedules", out var schedules) && schedules.ValueKind == JsonValueKind.Array)

@@ -299,25 +299,26 @@ namespace GarraRex.Orchestrator
             return false;
         }
 
-        private async Task RestartLaunchMonitor()
+        private async Task RestartLaunchMonitor(CancellationToken ct)
         {
             await TroubleshootRunner.CloseProcessGraceful(LaunchMonitorProcess);
-            await Task.Delay(1500);
-            await StartLaunchMonitor();
+            await Task.Delay(1500, ct);
+            await StartLaunchMonitor(ct);
         }
 
-        private async Task RestartGame()
+        private async Task RestartGame(CancellationToken ct)
         {
             await TroubleshootRunner.CloseProcessGraceful(GameProcess);
             if (StackProfile.Current.Bridge?.Process is { Length: > 0 } bridge)
                 await TroubleshootRunner.CloseProcessGraceful(bridge);
-            await Task.Delay(1500);
-            await StartGame();
+            await Task.Delay(1500, ct);
+            await StartGame(ct);
         }
 
         /// <summary>Runs a reset, one at a time, behind the boot screen (from idle or a session,
-        /// returned to after); a welcome, grace or lock-down screen stays up instead.</summary>
-        private async Task RunReset(string status, Func<Task> reset)
+        /// returned to after); a welcome, grace or lock-down screen stays up instead. Force quit,
+        /// shutdown and stop cancel it, and it then leaves supervision off.</summary>
+        private async Task RunReset(string status, Func<CancellationToken, Task> reset)
         {
             if (_resetInProgress)
             {
@@ -328,12 +329,14 @@ namespace GarraRex.Orchestrator
             var prior = _canvas?.State;
             bool behindBoot = prior is UnifiedCanvasController.CanvasState.Idle or UnifiedCanvasController.CanvasState.InSession;
             if (behindBoot) _canvas!.EnterBoot(status);
-            try { await reset(); }
+            if (_bootCts == null || _bootCts.IsCancellationRequested) _bootCts = new CancellationTokenSource();
+            var ct = _bootCts.Token;
+            try { await reset(ct); }
             catch (Exception ex) { Log.Warning(ex, "Reset '{Status}' failed", status); }
             finally
             {
                 _resetInProgress = false;
-                _supervising = true;
+                if (!ct.IsCancellationRequested) _supervising = true;
                 if (behindBoot && prior == UnifiedCanvasController.CanvasState.InSession) _canvas?.EnterInSession();
                 else if (behindBoot) _canvas?.EnterIdle();
             }
@@ -343,10 +346,10 @@ namespace GarraRex.Orchestrator
 
         public Task PerformResetUneekor() => RunReset($"Restarting {StackProfile.Current.LaunchMonitor.Name}…", RestartLaunchMonitor);
 
-        public Task PerformResetFull() => RunReset("Restarting the bay…", async () =>
+        public Task PerformResetFull() => RunReset("Restarting the bay…", async ct =>
         {
-            await RestartLaunchMonitor();
-            await RestartGame();
+            await RestartLaunchMonitor(ct);
+            await RestartGame(ct);
         });
 
         /// <summary>Boots whatever of the stack isn't running.</summary>
@@ -743,7 +746,7 @@ namespace GarraRex.Orchestrator
 
         private IntPtr HotkeyHook(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
-            int i = wParam.ToInt32() - HotkeyBaseId;
+            long i = wParam.ToInt64() - HotkeyBaseId;   // a 64-bit wParam of another message may not fit an int
             if (msg == WM_HOTKEY && i >= 0 && i < _hotkeys.Length)
             {
                 handled = true;

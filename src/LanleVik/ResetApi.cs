@@ -19,11 +19,11 @@ namespace GarraRex.Orchestrator
             builder.WebHost.UseUrls("http://127.0.0.1:5050");
             var app = builder.Build();
 
-            // Simple API Key Middleware
+            // Simple API Key Middleware: the key is the ResetApiKey setting; none set refuses every call.
             app.Use(async (context, next) =>
             {
                 if (context.Request.Path == "/health") { await next(); return; }
-                if (!context.Request.Headers.TryGetValue("X-Api-Key", out var key) || key != "YOUR_API_KEY")
+                if (string.IsNullOrEmpty(Config.ResetApiKey) || !context.Request.Headers.TryGetValue("X-Api-Key", out var key) || key != Config.ResetApiKey)
                 {
                     context.Response.StatusCode = 401;
                     await context.Response.WriteAsync("Unauthorized: Invalid API Key");
@@ -36,7 +36,7 @@ namespace GarraRex.Orchestrator
 
             app.MapPost("/softreset", async () => {
                 Log.Information("SOFT RESET requested via API.");
-                await _mainWindow.Dispatcher.InvokeAsync(async () => await _mainWindow.PerformSoftReset());
+                await await _mainWindow.Dispatcher.InvokeAsync(async () => await _mainWindow.PerformSoftReset());
                 return Results.Accepted();
             });
 

@@ -35,7 +35,7 @@ namespace GarraRex.Orchestrator.Services
                 {
                     JsonValueKind.True => true,
                     JsonValueKind.False => false,
-                    JsonValueKind.Number => p.GetInt32() == 1,
+                    JsonValueKind.Number => p.TryGetInt32(out var n) && n == 1,
                     JsonValueKind.String => p.GetString() == "1" || string.Equals(p.GetString(), "true", StringComparison.OrdinalIgnoreCase),
                     _ => fallback
                 };
@@ -43,7 +43,7 @@ namespace GarraRex.Orchestrator.Services
             int intVal(string name, int fallback)
             {
                 if (!block.TryGetProperty(name, out var p) || p.ValueKind != JsonValueKind.Number) return fallback;
-                return p.GetInt32();
+                return p.TryGetInt32(out var v) ? v : fallback;
             }
             string strVal(string name, string fallback)
             {

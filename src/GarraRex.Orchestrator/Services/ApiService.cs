@@ -482,7 +482,8 @@ namespace GarraRex.Orchestrator.Services
                 var dispatcher = Application.Current?.Dispatcher;
                 if (dispatcher == null) continue;
 
-                await dispatcher.InvokeAsync(async () =>
+                // Await the command itself too, so they run one after another.
+                await await dispatcher.InvokeAsync(async () =>
                 {
                     string result = "ok", resultError = "";
                     bool suppressAck = false;
@@ -852,8 +853,8 @@ namespace GarraRex.Orchestrator.Services
                 {
                     if (videoVersion != _attractVideoVersion || string.IsNullOrEmpty(_attractVideoLocalPath) || !File.Exists(_attractVideoLocalPath))
                     {
-                        await DownloadAttractVideo(videoUrl);
-                        _attractVideoVersion = videoVersion;
+                        if (await DownloadAttractVideo(videoUrl))
+                            _attractVideoVersion = videoVersion;
                     }
                 }
                 if (mode != "video") _attractVideoLocalPath = "";
@@ -875,7 +876,7 @@ namespace GarraRex.Orchestrator.Services
         /// <summary>Stream the central attract video to %LOCALAPPDATA%\GolfSimPro\attract_video&lt;ext&gt;.
         /// Filename extension is derived from the response Content-Type so we don't have to
         /// guess. Atomic-renamed at the end so partially-downloaded files never get played.</summary>
-        private async Task DownloadAttractVideo(string videoUrl)
+        private async Task<bool> DownloadAttractVideo(string videoUrl)
         {
             try
             {
@@ -884,7 +885,7 @@ namespace GarraRex.Orchestrator.Services
                 if (!resp.IsSuccessStatusCode)
                 {
                     Serilog.Log.Warning("Idle video download failed: {Status}", resp.StatusCode);
-                    return;
+                    return false;
                 }
                 var ct = resp.Content.Headers.ContentType?.MediaType ?? "video/mp4";
                 var ext = ct switch
@@ -910,8 +911,9 @@ namespace GarraRex.Orchestrator.Services
                 File.Move(tmp, dest);
                 _attractVideoLocalPath = dest;
                 Serilog.Log.Information("Idle video cached: {Path}", dest);
+                return true;
             }
-            catch (Exception ex) { Serilog.Log.Warning(ex, "DownloadAttractVideo failed"); }
+            catch (Exception ex) { Serilog.Log.Warning(ex, "DownloadAttractVideo failed"); return false; }
         }
 
         // ────────────────────────────────────────────────────────────────
@@ -956,8 +958,8 @@ namespace GarraRex.Orchestrator.Services
                 var cachedPath = ControlPanelWindow.GetBrandLogoPathStatic();
                 if (!string.IsNullOrEmpty(logoUrl) && (logoVer != _brandLogoVersion || cachedPath == null || !File.Exists(cachedPath)))
                 {
-                    await DownloadBrandLogo(logoUrl);
-                    _brandLogoVersion = logoVer;
+                    if (await DownloadBrandLogo(logoUrl))
+                        _brandLogoVersion = logoVer;
                 }
                 else if (string.IsNullOrEmpty(logoUrl) && cachedPath != null)
                 {
@@ -966,7 +968,7 @@ namespace GarraRex.Orchestrator.Services
                     _brandLogoVersion = 0;
                 }
 
-                var sig = $"{source}|{logoVer}|{idleText}";
+                var sig = $"{source}|{_brandLogoVersion}|{idleText}";   // the version cached, so a retried download shows
                 if (sig == _brandSig) return;
                 _brandSig = sig;
 
@@ -979,7 +981,7 @@ namespace GarraRex.Orchestrator.Services
 
         /// <summary>Download the admin-uploaded central logo to %LOCALAPPDATA%\GolfSimPro\brand_logo.&lt;ext&gt;.
         /// Cleans up older extensions so a swap from PNG → JPG doesn't leave two files.</summary>
-        private async Task DownloadBrandLogo(string logoUrl)
+        private async Task<bool> DownloadBrandLogo(string logoUrl)
         {
             try
             {
@@ -988,7 +990,7 @@ namespace GarraRex.Orchestrator.Services
                 if (!resp.IsSuccessStatusCode)
                 {
                     Serilog.Log.Warning("Brand logo download failed: {Status}", resp.StatusCode);
-                    return;
+                    return false;
                 }
                 var ct = resp.Content.Headers.ContentType?.MediaType ?? "image/png";
                 var ext = ct switch
@@ -1013,8 +1015,9 @@ namespace GarraRex.Orchestrator.Services
                 try { if (File.Exists(dest)) File.Delete(dest); } catch { }
                 File.Move(tmp, dest);
                 Serilog.Log.Information("Brand logo cached: {Path}", dest);
+                return true;
             }
-            catch (Exception ex) { Serilog.Log.Warning(ex, "DownloadBrandLogo failed"); }
+            catch (Exception ex) { Serilog.Log.Warning(ex, "DownloadBrandLogo failed"); return false; }
         }
 
         private static void DeleteCachedBrandLogo()
@@ -1166,7 +1169,6 @@ namespace GarraRex.Orchestrator.Services
                             Serilog.Log.Information("smart_reset skipped (schedule {Id}): idle={Idle}m / threshold={Thr}m, sessionSinceLast={Sess}", id, idle, idleThreshold, sessionSinceLast);
                             continue;
                         }
-                        _lastSmartResetAt = DateTime.UtcNow;
                         Serilog.Log.Information("smart_reset firing (schedule {Id}): idle={Idle}m >= {Thr}m, session since last={Sess}",
                             id, idle, idleThreshold, sessionSinceLast);
                     }
@@ -1191,7 +1193,7 @@ namespace GarraRex.Orchestrator.Services
                                 case "restart":     await _mainWindow.PerformPCRestart(); break;
                                 case "reset":       await _mainWindow.PerformSoftReset();          break;
                                 // smart_reset does a full bay cycle.
-                                case "smart_reset": await _mainWindow.PerformResetFull(); break;
+                                case "smart_reset": _lastSmartResetAt = DateTime.UtcNow; await _mainWindow.PerformResetFull(); break;
                                 default:
                                     Serilog.Log.Warning("Unknown schedule action: {Action}", action);
                                     break;

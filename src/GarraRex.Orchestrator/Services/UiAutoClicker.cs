@@ -45,6 +45,7 @@ namespace GarraRex.Orchestrator.Services
                         }
                     }
                     catch (Exception ex) { Log.Debug("Auto-click scan of {Process}: {Msg}", processName, ex.Message); }
+                    finally { p.Dispose(); }
                 }
                 await Task.Delay(2000);
             }

@@ -152,6 +152,7 @@ namespace GarraRex.Orchestrator.Services
                 catch { IsResponding = false; }
 
                 var title = processes[0].MainWindowTitle;
+                foreach (var p in processes) p.Dispose();
                 if (string.IsNullOrWhiteSpace(title)) return;
                 LastSuccessfulPoll = DateTime.UtcNow;
 
@@ -239,9 +240,12 @@ namespace GarraRex.Orchestrator.Services
             _lockSettings = _localLock || _serverLock;
             _blockAllDownloads = _localBlockAll || _serverBlockAll;
 
-            _blacklist.Clear();
-            foreach (var n in _localBlacklist) _blacklist.Add(n);
-            foreach (var n in _serverBlacklist) _blacklist.Add(n);
+            lock (_blacklist)   // the course watchers read it on their own threads
+            {
+                _blacklist.Clear();
+                foreach (var n in _localBlacklist) _blacklist.Add(n);
+                foreach (var n in _serverBlacklist) _blacklist.Add(n);
+            }
 
             // When locking, snapshot the known-good GSPro settings so they can be
             // restored if changed. Cleared when not locked.
@@ -308,12 +312,14 @@ namespace GarraRex.Orchestrator.Services
         private void EnforceCoursePolicy()
         {
             // Heal: a path we locked but no longer want blacklisted.
-            foreach (var stale in _placeholderPaths.ToList())
+            List<string> placeholders;
+            lock (_blacklist) placeholders = _placeholderPaths.ToList();
+            foreach (var stale in placeholders)
             {
                 if (!_blacklist.Contains(Path.GetFileName(stale)))
                 {
                     RemoveLockedPlaceholder(stale);
-                    _placeholderPaths.Remove(stale);
+                    lock (_blacklist) _placeholderPaths.Remove(stale);
                 }
             }
 
@@ -324,14 +330,16 @@ namespace GarraRex.Orchestrator.Services
                     var qroot = Path.Combine(courseDir, QuarantineFolderName);
 
                     // Unblock: restore any quarantined course no longer in the
-                    // blacklist. (Checked before blocking so a course listed in
-                    // neither set is simply left alone.)
+                    // blacklist; while all downloads are blocked, only one that the
+                    // blacklist held (it had our placeholder), not a blocked download.
+                    // (Checked before blocking so a course listed in neither set is
+                    // simply left alone.)
                     if (Directory.Exists(qroot))
                     {
                         foreach (var qpath in Directory.GetDirectories(qroot))
                         {
                             var name = Path.GetFileName(qpath);
-                            if (!_blacklist.Contains(name))
+                            if (!_blacklist.Contains(name) && (!_blockAllDownloads || placeholders.Contains(Path.Combine(courseDir, name))))
                                 RestoreCourse(courseDir, name);
                         }
                     }
@@ -439,10 +447,11 @@ namespace GarraRex.Orchestrator.Services
             try
             {
                 var path = Path.Combine(courseDir, name);
+                // Listed before it exists, so the course watcher doesn't take it for a download.
+                lock (_blacklist) _placeholderPaths.Add(path);
                 Directory.CreateDirectory(path);
                 try { new DirectoryInfo(path).Attributes |= FileAttributes.Hidden; } catch { }
                 DenyWrite(path, includeDelete: true);
-                _placeholderPaths.Add(path);
                 Log.Information("Locked placeholder set for blocked course: {Name}", name);
             }
             catch (Exception ex)
@@ -555,8 +564,10 @@ namespace GarraRex.Orchestrator.Services
                 var name = Path.GetFileName(e.FullPath.TrimEnd(Path.DirectorySeparatorChar));
                 if (string.IsNullOrEmpty(name) || name.Equals(QuarantineFolderName, StringComparison.OrdinalIgnoreCase))
                     return;
-                if (!_blockAllDownloads && !_blacklist.Contains(name))
-                    return;
+                // Our own locked placeholder appearing is no download either.
+                lock (_blacklist)
+                    if ((!_blockAllDownloads && !_blacklist.Contains(name)) || _placeholderPaths.Contains(e.FullPath))
+                        return;
 
                 var courseDir = Path.GetDirectoryName(e.FullPath) ?? "";
                 var path = Path.Combine(courseDir, name);
@@ -582,8 +593,9 @@ namespace GarraRex.Orchestrator.Services
                         await Task.Delay(2000);
                     }
 
-                    if (_blacklist.Contains(name))
-                        CreateLockedPlaceholder(courseDir, name);
+                    lock (_blacklist)
+                        if (_blacklist.Contains(name))
+                            CreateLockedPlaceholder(courseDir, name);
                 });
             }
             catch (Exception ex)

@@ -100,8 +100,8 @@ namespace GarraRex.Orchestrator.Services
                             case "restart_kiosk":
                                 if (_mainWindow is not null)
                                 {
-                                    try { _mainWindow.StopKioskMode(); } catch { }
-                                    entry.Result = "kiosk stopped";
+                                    try { _mainWindow.StopKioskMode(); entry.Result = "kiosk stopped"; }
+                                    catch (Exception ex) { entry.Result = "failed: " + ex.Message; }
                                 }
                                 else
                                 {
@@ -110,9 +110,9 @@ namespace GarraRex.Orchestrator.Services
                                 break;
                             case "restart_pc":
                                 entry.Result = "PC restart scheduled";
-                                pcRestartTriggered = true;
                                 if (_mainWindow is not null) _mainWindow.PerformPCRestart();
                                 else                          ApiService.RebootPC();
+                                pcRestartTriggered = true;
                                 break;
                             case "wait":
                             {
@@ -399,7 +399,8 @@ namespace GarraRex.Orchestrator.Services
                     return null;
                 }
                 var json = await resp.Content.ReadAsStringAsync();
-                var doc = JsonDocument.Parse(json).RootElement;
+                using var parsed = JsonDocument.Parse(json);
+                var doc = parsed.RootElement;
                 string expected = doc.TryGetProperty("problem", out var pr)
                                   && pr.ValueKind == JsonValueKind.Object
                                   && pr.TryGetProperty("expected_check", out var ec)

@@ -494,7 +494,7 @@ public partial class TroubleshootOverlay : Window
                     $"{api}/api/troubleshoot/tickets/{ticketId}/status?key={Uri.EscapeDataString(key)}");
                 if (r.IsSuccessStatusCode)
                 {
-                    var doc = JsonDocument.Parse(await r.Content.ReadAsStringAsync());
+                    using var doc = JsonDocument.Parse(await r.Content.ReadAsStringAsync());
                     var ticketStatus = doc.RootElement.TryGetProperty("status", out var s) ? s.GetString() ?? "" : "";
                     var summary = doc.RootElement.TryGetProperty("summary", out var sm) ? sm.GetString() ?? "" : "";
 

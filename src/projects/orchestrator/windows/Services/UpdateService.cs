@@ -47,6 +47,20 @@ namespace GarraRex.Orchestrator.Services
         [DllImport("user32.dll")]
         private static extern bool GetLastInputInfo(ref LASTINPUTINFO plii);
 
+        // Authenticode check of the downloaded installer (WinVerifyTrust, WINTRUST_ACTION_GENERIC_VERIFY_V2).
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WINTRUST_FILE_INFO { public uint cbStruct; public IntPtr pcwszFilePath, hFile, pgKnownSubject; }
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WINTRUST_DATA
+        {
+            public uint cbStruct; public IntPtr pPolicyCallbackData, pSIPClientData;
+            public uint dwUIChoice, fdwRevocationChecks, dwUnionChoice; public IntPtr pFile;
+            public uint dwStateAction; public IntPtr hWVTStateData, pwszURLReference;
+            public uint dwProvFlags, dwUIContext; public IntPtr pSignatureSettings;
+        }
+        [DllImport("wintrust.dll")]
+        private static extern int WinVerifyTrust(IntPtr hwnd, ref Guid action, ref WINTRUST_DATA data);
+
         /// <summary>Called from each heartbeat response; acts only on a bay-targeted pending_update.</summary>
         public async Task HandleHeartbeatAsync(JsonElement response)
         {
@@ -146,6 +160,14 @@ namespace GarraRex.Orchestrator.Services
                     Log.Information("Auto-update {Ver}: downloaded {N} bytes -> {Path}", version, got, installerPath);
                 }
 
+                // Authenticity: only an installer whose signature Windows trusts is run.
+                if (!IsSignatureTrusted(installerPath))
+                {
+                    await ReportStatus("failed", "installer signature not trusted");
+                    _activeVersion = "";
+                    return;
+                }
+
                 await ReportStatus("applying", null, null);
 
                 var cur = Process.GetCurrentProcess().MainModule?.FileName ?? "";
@@ -212,6 +234,29 @@ namespace GarraRex.Orchestrator.Services
             }
             catch { return false; }
             return true;
+        }
+
+        private static bool IsSignatureTrusted(string path)
+        {
+            var pathPtr = Marshal.StringToHGlobalUni(path);
+            var file = GCHandle.Alloc(new WINTRUST_FILE_INFO { cbStruct = (uint)Marshal.SizeOf<WINTRUST_FILE_INFO>(), pcwszFilePath = pathPtr }, GCHandleType.Pinned);
+            try
+            {
+                var action = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+                var data = new WINTRUST_DATA
+                {
+                    cbStruct = (uint)Marshal.SizeOf<WINTRUST_DATA>(),
+                    dwUIChoice = 2,      // WTD_UI_NONE
+                    dwUnionChoice = 1,   // WTD_CHOICE_FILE
+                    pFile = file.AddrOfPinnedObject(),
+                };
+                return WinVerifyTrust(IntPtr.Zero, ref action, ref data) == 0;
+            }
+            finally
+            {
+                file.Free();
+                Marshal.FreeHGlobal(pathPtr);
+            }
         }
 
         private async Task ReportStatus(string status, string? error, string? appliedVersion = null)

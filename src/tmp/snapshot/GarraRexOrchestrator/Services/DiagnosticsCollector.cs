@@ -200,6 +200,7 @@ public class DiagnosticsCollector
         Directory.CreateDirectory(dest);
         var copied = 0;
         long localBytes = 0;
+        var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);   // a root nested in another is walked twice
 
         foreach (var root in roots)
         {
@@ -222,7 +223,7 @@ public class DiagnosticsCollector
                             index.Add($"[stop] {subdir} truncated at 50 MB cap");
                             return;
                         }
-                        if (TryCopy(f, dest, cutoff, ref totalBytes, ref localBytes)) copied++;
+                        if (seen.Add(f) && TryCopy(f, dest, cutoff, ref totalBytes, ref localBytes)) copied++;
                     }
                 }
             }
@@ -280,7 +281,7 @@ public class DiagnosticsCollector
 
                 var txtPath = Path.Combine(dest, label + ".txt");
                 var txtQuery = $"*[System[(Level=1 or Level=2 or Level=3) and TimeCreated[timediff(@SystemTime) <= {ms}]]]";
-                var rcQe = RunProcess("wevtutil.exe", $"qe {log} /q:\"{txtQuery}\" /f:text /c:200",
+                var rcQe = RunProcess("wevtutil.exe", $"qe {log} /q:\"{txtQuery}\" /f:text /c:200 /rd:true",
                                       stdoutFile: txtPath);
                 if (rcQe != 0) index.Add($"[err] wevtutil qe {log} rc={rcQe}");
 
@@ -383,9 +384,13 @@ public class DiagnosticsCollector
         {
             using var p = Process.Start(psi);
             if (p == null) return -1;
-            var outText = stdoutFile != null ? p.StandardOutput.ReadToEnd() : null;
-            var errText = p.StandardError.ReadToEnd();
-            p.WaitForExit(60_000);
+            // Both streams drain at once: one after the other deadlocks on a full pipe,
+            // and a blocking read would outlast the 60 s timeout.
+            var outRead = stdoutFile != null ? p.StandardOutput.ReadToEndAsync() : null;
+            var errRead = p.StandardError.ReadToEndAsync();
+            if (!p.WaitForExit(60_000)) return -2;
+            var outText = outRead?.Result;
+            var errText = errRead.Result;
             if (stdoutFile != null && outText != null)
                 File.WriteAllText(stdoutFile, outText);
             if (p.ExitCode != 0 && !string.IsNullOrEmpty(errText))

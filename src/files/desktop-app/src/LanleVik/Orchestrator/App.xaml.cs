@@ -108,7 +108,7 @@ namespace GarraRex.Orchestrator
                 var configPath = Config.ConfigFilePath;
                 if (System.IO.File.Exists(configPath))
                 {
-                    var doc = System.Text.Json.JsonDocument.Parse(System.IO.File.ReadAllText(configPath));
+                    using var doc = System.Text.Json.JsonDocument.Parse(System.IO.File.ReadAllText(configPath));
                     if (doc.RootElement.TryGetProperty("Startup", out var startup) &&
                         startup.TryGetProperty("KioskOnStartup", out var kiosk))
                         autoStart = kiosk.GetBoolean();

@@ -61,5 +61,8 @@ namespace GarraRex.Orchestrator
         public static string ApiBaseUrl { get; set; } = "https://portal.example";
 
         public static string LicenseKey { get; set; } = "";
+
+        /// <summary>The X-Api-Key the local ResetApi wants (appsettings "ResetApiKey"); empty refuses every call.</summary>
+        public static string ResetApiKey { get; set; } = "";
     }
 }
