@@ -23,7 +23,7 @@ namespace GarraRex.Orchestrator
         private Thread? _showWindowListener;
 
         // Diagnostic logging — a file-backed trail at
-        // %LOCALAPPDATA%\GolfSimPro\logs\orchestrator-YYYYMMDD.log
+        // %LOCALAPPDATA%\NorleVo\logs\orchestrator-YYYYMMDD.log
         public static string LogDir => System.IO.Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "NorleVo", "logs");

@@ -21,7 +21,7 @@ namespace GarraRex.Orchestrator.Services
     {
         private GSProService?     _gsproService;
         private UneekorService?   _uneekorService;
-        private int               _watchdogTickCount = 0;
+        private int               _heartbeatCount = 0;
         // Wall-clock when this kiosk process started — used for the
         // heartbeat's uptime_seconds.
         private static readonly DateTime _appStartedAtUtc = DateTime.UtcNow;
@@ -310,7 +310,7 @@ namespace GarraRex.Orchestrator.Services
         {
             try
             {
-                _watchdogTickCount++;
+                _heartbeatCount++;
 
                 // ── Bay health snapshot — reflects actual sim runtime state, not just the
                 //    bootstage string:
@@ -377,7 +377,7 @@ namespace GarraRex.Orchestrator.Services
                 };
                 // v4.27.7+: surface the actual readiness signals every 6th beat so the next
                 // "bay looks running but isn't" investigation has live state, not memory.
-                if (_watchdogTickCount % 6 == 0) {
+                if (_heartbeatCount % 6 == 0) {
                     Serilog.Log.Information(
                         "Health: bootstage={Stage} uneekor_run={URun} uneekor_ready={UReady} cams={Cams} logage={LogAge}s gspro_run={GRun} gspro_ready={GReady} state={State} resp={Resp} pollage={PollAge}s",
                         stage, lmRunning, lmReady, camCount, logAge, gsRunning, gsReady, gsState, gsResp, gsPollAge);

@@ -371,7 +371,7 @@ namespace GarraRex.Orchestrator.Services
                         });
                     }
                 }
-                var lStandings = new Button
+                var standingsBtn = new Button
                 {
                     Content = "📊  VIEW STANDINGS",
                     Height = 46,
@@ -382,7 +382,7 @@ namespace GarraRex.Orchestrator.Services
                     Cursor = System.Windows.Input.Cursors.Hand,
                     HorizontalAlignment = HorizontalAlignment.Stretch,
                 };
-                leaguePanel.Children.Add(lStandings);
+                leaguePanel.Children.Add(standingsBtn);
                 var leagueCard = new Border
                 {
                     Background = new SolidColorBrush(Color.FromArgb(0x66, 0x00, 0x00, 0x00)),

@@ -150,10 +150,10 @@ public class DiagnosticsCollector
             @"C:\Program Files (x86)\Uneekor",
         });
 
-        var renamed = StackProfile.Current.LaunchMonitor.Exe;
-        if (!string.IsNullOrEmpty(renamed))
+        var configuredExe = StackProfile.Current.LaunchMonitor.Exe;
+        if (!string.IsNullOrEmpty(configuredExe))
         {
-            try { roots.Add(Path.GetDirectoryName(renamed) ?? ""); } catch { }
+            try { roots.Add(Path.GetDirectoryName(configuredExe) ?? ""); } catch { }
         }
 
         return roots.Where(r => !string.IsNullOrWhiteSpace(r) && Directory.Exists(r)).Distinct().ToList();
@@ -179,10 +179,10 @@ public class DiagnosticsCollector
             @"C:\Program Files (x86)\GSPro",
         });
 
-        var renamed = StackProfile.Current.Game.Exe;
-        if (!string.IsNullOrEmpty(renamed))
+        var configuredExe = StackProfile.Current.Game.Exe;
+        if (!string.IsNullOrEmpty(configuredExe))
         {
-            try { roots.Add(Path.GetDirectoryName(renamed) ?? ""); } catch { }
+            try { roots.Add(Path.GetDirectoryName(configuredExe) ?? ""); } catch { }
         }
 
         return roots.Where(r => !string.IsNullOrWhiteSpace(r) && Directory.Exists(r)).Distinct().ToList();
@@ -318,11 +318,11 @@ public class DiagnosticsCollector
             index.Add(pnpRc == 0 ? "devices/pnp_devices.txt OK" : "[err] Get-PnpDevice rc=" + pnpRc);
 
             // Just the problem devices — useful for USB troubleshooting.
-            var bumpPath = Path.Combine(dest, "usb_problems.txt");
-            var bumpRc = RunProcess("powershell.exe",
+            var usbProblemsPath = Path.Combine(dest, "usb_problems.txt");
+            var usbProblemsRc = RunProcess("powershell.exe",
                 @"-NoProfile -ExecutionPolicy Bypass -Command ""Get-PnpDevice -PresentOnly | Where-Object { $_.Status -ne 'OK' } | Select-Object Status,Class,FriendlyName,InstanceId,ProblemDescription | Format-Table -AutoSize | Out-String -Width 4096""",
-                bumpPath);
-            index.Add(bumpRc == 0 ? "devices/usb_problems.txt OK" : "[err] usb_problems rc=" + bumpRc);
+                usbProblemsPath);
+            index.Add(usbProblemsRc == 0 ? "devices/usb_problems.txt OK" : "[err] usb_problems rc=" + usbProblemsRc);
 
             // Display adapters.
             var displayPath = Path.Combine(dest, "displays.txt");
@@ -331,7 +331,7 @@ public class DiagnosticsCollector
                 displayPath);
             index.Add(displayRc == 0 ? "devices/displays.txt OK" : "[err] displays rc=" + displayRc);
 
-            foreach (var f in new[] { pnpPath, bumpPath, displayPath })
+            foreach (var f in new[] { pnpPath, usbProblemsPath, displayPath })
                 if (File.Exists(f)) totalBytes += new FileInfo(f).Length;
         }
         catch (Exception ex)
